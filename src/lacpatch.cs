@@ -21,6 +21,7 @@ class LacPatch
         }
     }
 
+    [STAThread]
     static void Main(string[] args)
     {
         Quiet = args.Length > 0 && args[0] == "/quiet";
