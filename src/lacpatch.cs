@@ -17,7 +17,7 @@ class LacPatch
         using (FolderBrowserDialog dlg = new FolderBrowserDialog())
         {
             dlg.Description = "请选择游戏根目录（包含 GRAPHICS.PAK 的文件夹）";
-            return dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;
+            return dlg.ShowDialog() == DialogResult.OK ? dlg.SelectedPath : null;
         }
     }
 
